@@ -1,0 +1,8 @@
+namespace PriraTor.Connectors.Xero.Library
+{
+	public static class AssetsApiScopesc
+	{
+		public const string ASSETS = "assets";
+		public const string ASSETS_READ = "assets.read";
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+using PriraTor.Connectors.Sdk.Cache;
+using PriraTor.Connectors.Sdk.OAuth;
+
+namespace PriraTor.Connectors.Xero.Library
+{
+	public interface IXeroSession : ISession
+	{
+		CacheManager GetTenantCache(Guid tenant_id);
+	}
+}

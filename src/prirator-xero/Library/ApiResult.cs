@@ -1,0 +1,8 @@
+namespace PriraTor.Connectors.Xero.Library
+{
+    public class ApiResult
+    {
+        public bool Succeeded { get; set; }
+        public string ErrorMessage { get; set; }
+    }
+}

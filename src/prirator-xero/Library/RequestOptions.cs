@@ -1,0 +1,8 @@
+namespace PriraTor.Connectors.Xero.Library
+{
+    public class RequestOptions
+    {
+        public string AccessToken { get; set; }
+        public string TenantId { get; set; }
+    }
+}
