@@ -19,7 +19,7 @@ namespace PriraTor.Connectors.Xero.Library
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
             _session = session ?? throw new ArgumentNullException(nameof(session));
             ConfigureTls();
-            _accountingApi = new AccountingApi();
+            _accountingApi = new AccountingApi(session.ApiAddress + "/api.xro/2.0");
             TenantId = tenant_id;
         }
 

@@ -81,7 +81,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                         properties,
                         null,
                         true,
-                        out var property,
+                        out IEnumerable<string> property,
                         null,
                         e.Context.OwnerWindow) == ActionResult.Success)
                     {

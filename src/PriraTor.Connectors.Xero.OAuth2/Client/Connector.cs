@@ -23,6 +23,7 @@ namespace PriraTor.Connectors.Xero.Client
         private const string AUTHORISATION_FORM_POSITION = "AuthorisationFormPosition";
         private const string AUTHORISATION_TOKEN = "AuthorisationToken";
         private const string TENANT = "Tenant";
+        private const string API_ADDRESS = "ApiAddress";
 
         #endregion
 
@@ -62,9 +63,11 @@ namespace PriraTor.Connectors.Xero.Client
                 .AddTextSetting(REDIRECT_URI, "Redirect URI", "Redirect URI (localhost only) for the application registration")
                 .AddBrowseSetting(AUTHORISATION_TOKEN, "OAuth Sign-In", "Sign-in and store authorisation token. User will be prompted to login again once authorisation expires (except for when running PriraTor Server).", ConnectorBrowseButtons.Standard)
                 .AddBrowseSetting(TENANT, TENANT)
-                .AddTextSetting(AUTHORISATION_FORM_POSITION, "Authorisation Form Position", "Stores the Authorisation Form size and position");
+                .AddTextSetting(AUTHORISATION_FORM_POSITION, "Authorisation Form Position", "Stores the Authorisation Form size and position")
+                .AddTextSetting(API_ADDRESS, "API Address", "Address of the Xero API", ConnectorTextBoxValidations.None, "https://api.xero.com");
 
             setting_definitions[AUTHORISATION_FORM_POSITION].Visible = false;
+            setting_definitions[API_ADDRESS].Visible = false;
 
             setting_definitions.SettingBrowsing += OnSettingBrowsing;
 
@@ -195,7 +198,7 @@ namespace PriraTor.Connectors.Xero.Client
 
             context.LogDebugMessage(LogLevel.Debug, $"Creating session: ClientId='{client.ClientId}'");
 
-            return new Session(context, session_data, token_store, authorisation_provider, owner_window, form_position);
+            return new Session(context, session_data, token_store, authorisation_provider, owner_window, form_position) { ApiAddress = connection_settings[API_ADDRESS].Value };
         }
 
         internal bool CreateApiClient(IContext context, ISettings connection_settings, out XeroClient client)

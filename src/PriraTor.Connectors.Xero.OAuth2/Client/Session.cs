@@ -22,6 +22,8 @@ namespace PriraTor.Connectors.Xero.Client
             _sessionData = session_data;
         }
 
+        public string ApiAddress { get; set; }
+
         public CacheManager GetTenantCache(Guid tenant_id)
         {
             if (!_sessionData.Cache.ContainsKey(tenant_id))

@@ -6,6 +6,8 @@ namespace PriraTor.Connectors.Xero.Library
 {
 	public interface IXeroSession : ISession
 	{
+		string ApiAddress { get; }
+
 		CacheManager GetTenantCache(Guid tenant_id);
 	}
 }

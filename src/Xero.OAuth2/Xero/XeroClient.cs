@@ -27,7 +27,7 @@ namespace PriraTor.Connectors.Xero.Library
 
         #region Contacts Operations
 
-        public Task<List<Contact>> GetContactsAsync(string linq_where_clause, int max_results, bool use_cache)
+        public Task<List<Contact>> GetContactsAsync(string linq_where_clause = "", int max_results = 0, bool use_cache = false)
         {
             return QueryItemsWithCaching<Contact>(nameof(Contacts), async (local_where_clause, local_max_results) =>
             {
@@ -43,7 +43,7 @@ namespace PriraTor.Connectors.Xero.Library
 
         #region Account Operations
 
-        public Task<List<Account>> GetAccountsAsync(string linq_where_clause, int max_results, bool use_cache)
+        public Task<List<Account>> GetAccountsAsync(string linq_where_clause = "", int max_results = 0, bool use_cache = false)
         {
             return QueryItemsWithCaching<Account>(nameof(Accounts), async (local_where_clause, local_max_results) =>
             {
@@ -60,7 +60,7 @@ namespace PriraTor.Connectors.Xero.Library
 
         #region Item Operations
 
-        public Task<List<Item>> GetItemsAsync(string linq_where_clause, int max_results, bool use_cache, int? unit_decimal_places)
+        public Task<List<Item>> GetItemsAsync(string linq_where_clause = "", int max_results = 0, bool use_cache = false, int? unit_decimal_places = null)
         {
             return QueryItemsWithCaching<Item>(nameof(Items), async (local_where_clause, local_max_results) =>
             {
@@ -79,7 +79,7 @@ namespace PriraTor.Connectors.Xero.Library
 
         #region Currency Operations
 
-        public Task<List<Currency>> GetCurrenciesAsync(string linq_where_clause, int max_results, bool use_cache)
+        public Task<List<Currency>> GetCurrenciesAsync(string linq_where_clause = "", int max_results = 0, bool use_cache = false)
         {
             return QueryItemsWithCaching<Currency>(nameof(Currencies), async (local_where_clause, local_max_results) =>
             {
@@ -98,7 +98,7 @@ namespace PriraTor.Connectors.Xero.Library
 
         #region Tax Rate Operations
 
-        public Task<List<TaxRate>> GetTaxRatesAsync(string linq_where_clause, int max_results, bool use_cache)
+        public Task<List<TaxRate>> GetTaxRatesAsync(string linq_where_clause = "", int max_results = 0, bool use_cache = false)
         {
             return QueryItemsWithCaching<TaxRate>(nameof(TaxRates), async (local_where_clause, local_max_results) =>
             {

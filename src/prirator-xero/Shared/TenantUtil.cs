@@ -16,7 +16,7 @@ namespace PriraTor.Connectors.Xero.Shared
 
             var access_token = await session.GetTokenAsync().ConfigureAwait(false);
 
-            var connections = await GetConnectionsAsync(access_token).ConfigureAwait(false);
+            var connections = await GetConnectionsAsync(session.ApiAddress, access_token).ConfigureAwait(false);
 
             var tenants = new System.Collections.Generic.List<TenantNameAndId>();
 
@@ -45,13 +45,13 @@ namespace PriraTor.Connectors.Xero.Shared
             return tenants;
         }
 
-        private static async Task<System.Collections.Generic.List<Library.Model.Tenant>> GetConnectionsAsync(string access_token)
+        private static async Task<System.Collections.Generic.List<Library.Model.Tenant>> GetConnectionsAsync(string api_address, string access_token)
         {
             using (var http_client = new HttpClient())
             {
                 http_client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", access_token);
 
-                using (var request_message = new HttpRequestMessage(HttpMethod.Get, "https://api.xero.com/connections"))
+                using (var request_message = new HttpRequestMessage(HttpMethod.Get, api_address + "/connections"))
                 {
                     var result = await http_client.SendAsync(request_message).ConfigureAwait(false);
 

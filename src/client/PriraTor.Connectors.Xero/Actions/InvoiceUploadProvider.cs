@@ -229,7 +229,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                         return tax_result;
                 }
             }
-            else if (current_field_set.Name == HeaderFields.Payments && (field_name == PaymentFields.AccountCode || field_name == PaymentFields.AccountId))
+            else if (current_field_set.Definition.TemplateName == Templates.Payment && (field_name == PaymentFields.AccountCode || field_name == PaymentFields.AccountId))
             {
                 var accounts = api_client.GetAccountsAsync("Type == \"BANK\" OR EnablePaymentsToAccount == true", 0, true).GetAwaiter().GetResult().OrderBy(i => i.Code);
                 var account_code_and_names = accounts.Select(i => i.Code + " - " + i.Name);

@@ -120,6 +120,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
             lineItemTemplate.AddField(LineFields.ItemCode, "",     false, STRING_FIELD_TYPES,  STRING_FIELD_TYPE, browseable: true);
             lineItemTemplate.AddField(LineFields.TaxRate, "",      false, STRING_FIELD_TYPES,  STRING_FIELD_TYPE, browseable: true);
             lineItemTemplate.AddField(LineFields.Total, "",        false, CURRENCY_FIELD_TYPES, CURRENCY_FIELD_TYPE);
+            lineItemTemplate.AddFieldSet(LineFields.TrackingCategories, FIELD_TYPES, visible: true);
 
             var lineItem1 = lineItems.AddFieldSet("Line Item 1", lineItemTemplate);
 
@@ -213,7 +214,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 					case LineFields.ItemCode:
                         {
 							var dps = UnitDecimalPlaces.GetValue(upload_settings);
-							var items = client.GetItemsAsync(decimal_places: dps).GetAwaiter().GetResult();
+							var items = client.GetItemsAsync(unit_decimal_places: dps).GetAwaiter().GetResult();
 							var sorted_items = items.OrderBy(i => i.Description);
 							var sorted_item_names = sorted_items.Select(i => i.Description);
 							IEnumerable<int> indexes;
@@ -270,7 +271,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
             var attach_document = StringConverter.ConvertToBoolean(upload_field_set.Fields[HeaderFields.AttachDocument].Value);
 			var dps = UnitDecimalPlaces.GetValue(upload_settings);
             var item = ParseBankTransactionFields(context, upload_field_set);
-            var res1 = await client.UploadTransactionAsync(item, decimal_places: dps).ConfigureAwait(false);
+            var res1 = await client.UploadTransactionAsync(item, unit_decimal_places: dps).ConfigureAwait(false);
             if (!res1.Succeeded)
             {
                 context.LogUserErrorMessage(res1.ErrorMessage);

@@ -1,7 +1,6 @@
 using PriraTor.Connectors.Sdk.Client;
 using PriraTor.Connectors.Sdk.Client.Actions;
 using PriraTor.Connectors.Sdk.Common;
-using Xero.NetStandard.OAuth2.Model.Contacts;
 using PriraTor.Connectors.Xero.Library;
 using System;
 using System.Collections.Generic;

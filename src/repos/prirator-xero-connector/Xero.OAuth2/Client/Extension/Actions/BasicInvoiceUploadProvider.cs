@@ -7,7 +7,6 @@ using PriraTor.Connectors.Sdk.Data;
 using PriraTor.Connectors.Xero.Library;
 using PriraTor.Connectors.Xero.Library.Model;
 using Xero.NetStandard.OAuth2.Model.Accounting;
-using Xero.NetStandard.OAuth2.Model.Files;
 using Guid = System.Guid;
 
 using System;
@@ -190,7 +189,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                     var contacts = client.GetContactsAsync("").GetAwaiter().GetResult().OrderBy(c => c.Name);
                     var contact_name_list = contacts.Select((c) => c.Name);
                     var result = context.FormTools.ShowChooseFromListForm("Select Contact", "",
-                                   contact_name_list, null, false, out var index, owner: context.OwnerWindow);
+                                   contact_name_list, null, false, out IEnumerable<int> index, owner: context.OwnerWindow);
                     if (result == ActionResult.Succeeded)
                     {
                         var contact = contacts.ElementAt(index.First());
@@ -230,7 +229,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                     return result;
                 case LINE_FIELD_PREFIX + LineFieldNames.ItemCode:
                     int decimal_places = UnitDecimalPlaces.GetValue(upload_settings);
-                    var items = client.GetItemsAsync(unit_precision: decimal_places).GetAwaiter().GetResult().OrderBy(i => i.Description);
+                    var items = client.GetItemsAsync(unit_decimal_places: decimal_places).GetAwaiter().GetResult().OrderBy(i => i.Description);
                     var item_list = items.Select(i => i.Description);
 
                     result = context.FormTools.ShowChooseFromListForm("Select Item", "",
