@@ -173,7 +173,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 
 							var strings = items.Select(c => c.Name);
 
-							var result = context.FormTools.ShowChooseFromListForm("Select Contact", "", strings, null, false, out IEnumerable<int> selected_index, null, context.OwnerWindow);
+							var result = context.FormTools.ShowChooseFromListForm("Select Contact", "", strings, null, false, out System.Collections.Generic.IEnumerable<int> selected_index, null, context.OwnerWindow);
 
 							if (result == ActionResult.Success)
 							{
@@ -209,7 +209,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 
 							var strings = items.Select(i => i.Code + " - " + i.Name);
 
-							var result = context.FormTools.ShowChooseFromListForm("Select Account", "", strings, null, false, out IEnumerable<int> selected_index, null, context.OwnerWindow);
+							var result = context.FormTools.ShowChooseFromListForm("Select Account", "", strings, null, false, out System.Collections.Generic.IEnumerable<int> selected_index, null, context.OwnerWindow);
 
 							if (result == ActionResult.Success)
 							{
@@ -231,7 +231,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 
 							var strings = items.Select(i => i.Description);
 
-							var result = context.FormTools.ShowChooseFromListForm("Select Item", "", strings, null, false, out IEnumerable<int> selected_index, null, context.OwnerWindow);
+							var result = context.FormTools.ShowChooseFromListForm("Select Item", "", strings, null, false, out System.Collections.Generic.IEnumerable<int> selected_index, null, context.OwnerWindow);
 
 							if (result == ActionResult.Success)
 							{
@@ -251,7 +251,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 
 							var strings = items.Select(i => i.Name);
 
-							var result = context.FormTools.ShowChooseFromListForm("Select Tax Rate", "", strings, null, false, out IEnumerable<int> selected_index, null, context.OwnerWindow);
+							var result = context.FormTools.ShowChooseFromListForm("Select Tax Rate", "", strings, null, false, out System.Collections.Generic.IEnumerable<int> selected_index, null, context.OwnerWindow);
 
 							if (result == ActionResult.Success)
 							{
