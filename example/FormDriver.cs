@@ -7,7 +7,7 @@ namespace PriraTor.Connectors.Xero.Example
 {
     /// <summary>
     /// Plays the user's part in the connector's own forms when nobody sits at the screen. Each step names a control of
-    /// the open forms (the newest form first): "name=value" types the value into a text box or selects the grid row
+    /// the open forms (the form opened last first): "name=value" types the value into a text box or selects the grid row
     /// that shows it, "name" clicks the button. Steps run in turn, each once its control is there; forms still open
     /// after a minute are closed.
     /// </summary>
@@ -16,6 +16,7 @@ namespace PriraTor.Connectors.Xero.Example
         private readonly Queue<string> _steps;
         private readonly Timer _timer = new Timer { Interval = 200 };
         private readonly DateTime _deadline = DateTime.Now.AddMinutes(1);
+        private readonly List<Form> _forms = new List<Form>();
 
         public FormDriver(IEnumerable<string> steps)
         {
@@ -26,7 +27,10 @@ namespace PriraTor.Connectors.Xero.Example
 
         private void Step()
         {
-            var forms = Application.OpenForms.Cast<Form>().Reverse().ToList();
+            var open_forms = Application.OpenForms.Cast<Form>().ToList();
+            _forms.RemoveAll(form => !open_forms.Contains(form));
+            _forms.AddRange(open_forms.Except(_forms));
+            var forms = Enumerable.Reverse(_forms).ToList();
             if (DateTime.Now > _deadline)
             {
                 _timer.Stop();
@@ -59,7 +63,8 @@ namespace PriraTor.Connectors.Xero.Example
             }
             else
             {
-                ((Button)control).PerformClick();
+                // clicked once this tick is over, since a click may open a dialog of its own
+                control.BeginInvoke((Action)((Button)control).PerformClick);
             }
         }
 

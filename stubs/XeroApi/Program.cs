@@ -56,9 +56,9 @@ namespace XeroApi
             [".tif"] = "image/tiff", [".tiff"] = "image/tiff", [".txt"] = "text/plain"
         };
 
-        private static List<Tenant> _tenants;
+        internal static List<Tenant> _tenants;
 
-        private static void Main(string[] args)
+        internal static void Main(string[] args)
         {
             string seed_path = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "seed.json");
             using (var reader = new JsonTextReader(new StreamReader(seed_path)))
