@@ -29,10 +29,5 @@ namespace PriraTor.Connectors.Sdk.Client
             }
             return (T)registration.Factory();
         }
-
-        public IEnumerable<ActionDescriptorAttribute> Descriptors<T>()
-        {
-            return _registrations.Where(r => r.Interface == typeof(T)).Select(r => r.Descriptor).ToList();
-        }
     }
 }
