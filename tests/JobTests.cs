@@ -94,20 +94,22 @@ namespace PriraTor.Connectors.Xero.Tests
             Assert.Equal(expected, string.Join("|", _host.Lookup("", settings, "kept").Take(4)));
         }
 
-        [Fact]
-        public void KfiBrowseDialog_SearchesAndReturnsTheChosenItem()
+        [Theory]
+        [InlineData("Select Invoice", "{InvoiceNumber}", "{InvoiceID}", "bayside", "INV-0001", "344e7650-5394-4be7-8b41-ab84f95bf027")]
+        [InlineData("Select Currency", "{Code}", "{Description}", "us", "USD", "United States Dollar")]
+        public void KfiBrowseDialog_SearchesAndReturnsTheChosenItem(string browse_mode, string display_format, string hidden_format, string search_text, string expected_display, string expected_hidden)
         {
-            var settings = KfiSettings("BrowseMode=Select Invoice", "DisplayValueFormat={InvoiceNumber}", "HiddenValueFormat={InvoiceID}", "UseCaching=false");
+            var settings = KfiSettings("BrowseMode=" + browse_mode, "DisplayValueFormat=" + display_format, "HiddenValueFormat=" + hidden_format, "UseCaching=false");
             var display = new List<string>();
             var hidden = new List<string>();
 
-            using (new FormDriver(new[] { "search_text_box=bayside", "search_button", "results_grid=INV-0001", "ok_button" }))
+            using (new FormDriver(new[] { "search_text_box=" + search_text, "search_button", "results_grid=" + expected_display, "ok_button" }))
             {
                 Assert.Equal(ActionResult.Success, _host.Actions.Create<IKfiBrowse>("").ShowBrowseDialog(_host.Context, _host.Connection, settings, display, hidden));
             }
 
-            Assert.Equal(new[] { "INV-0001" }, display);
-            Assert.Equal(new[] { "344e7650-5394-4be7-8b41-ab84f95bf027" }, hidden);
+            Assert.Equal(new[] { expected_display }, display);
+            Assert.Equal(new[] { expected_hidden }, hidden);
         }
 
         [Fact]
@@ -297,13 +299,15 @@ namespace PriraTor.Connectors.Xero.Tests
         [Theory]
         [InlineData("Invoice", "", "Invoice Type", "ACCREC", "ACCREC")]
         [InlineData("Invoice", "", "Contact ID", "City Agency", "{ce9c02e4-aafb-4062-97ff-bbaaeca05990}")]
-        [InlineData("Invoice", "Payments/Payment 1", "Account Code", "880 - Owner A Drawings", "db4b4019-d184-4f29-8669-d2723a604f08")]
+        [InlineData("Invoice", "Payments/Payment 1", "Account Id", "880 - Owner A Drawings", "db4b4019-d184-4f29-8669-d2723a604f08")]
+        [InlineData("Invoice", "Payments/Payment 1", "Account Code", "090 - Business Bank Account", "090")]
         [InlineData("Invoice", "Payments/Payment 1", "Account Code", "400 - Advertising", null)]
         [InlineData("CreditNote", "", "Currency Code", "AUD", "AUD")]
         [InlineData("CreditNote", "Line Items/Line Item 1", "Item Code", "Oak office desk, 1600 mm", "DESK")]
         [InlineData("BankTransaction", "", "Bank Account", "090 - Business Bank Account", "090")]
         [InlineData("BankTransaction", "Line Items/Line Item 1", "Tax Rate", "GST on Expenses", "INPUT")]
         [InlineData("InvoiceBasic", "", "Payment: Account Id", "090 - Business Bank Account", "2e432cd4-4edb-4a59-89e3-2949b3995201")]
+        [InlineData("InvoiceBasic", "", "Payment: Account Code", "090 - Business Bank Account", "090")]
         [InlineData("BankTransactionBasic", "", "Line: Account Code", "200 - Sales", "200")]
         public void UploadFieldBrowse_ListsTheFieldsChoicesAndStoresTheChosenValue(string action_id, string set_path, string field_name, string answer, string expected)
         {

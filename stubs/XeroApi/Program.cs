@@ -182,7 +182,7 @@ namespace XeroApi
             {
                 if (!string.IsNullOrEmpty(query["where"]))
                 {
-                    items = items.Where(query["where"]);
+                    items = items.Where(new ParsingConfig { AllowEqualsAndToStringMethodsOnObject = true }, query["where"]); // ToString() lets a search match a member that is not a string
                 }
                 if (paged && int.TryParse(query["page"], out int page))
                 {

@@ -243,7 +243,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                 if (account_result == ActionResult.Success)
                 {
                     var selected_account = accounts.ElementAt(account_indexes.First());
-                    field_value = selected_account.AccountID.Value.ToString("D");
+                    field_value = field_name == PaymentFields.AccountCode ? selected_account.Code : selected_account.AccountID.Value.ToString("D");
                 }
 
                 return account_result;

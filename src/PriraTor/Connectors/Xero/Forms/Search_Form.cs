@@ -181,7 +181,7 @@ namespace PriraTor.Connectors.Xero.Forms
             {
                 var path_parts = column.Name.Split('.');
                 var null_checks = Enumerable.Range(1, path_parts.Length).Select(length => string.Join(".", path_parts.Take(length)) + " != null && ");
-                return "(" + string.Concat(null_checks) + column.Name + ".ToLower().Contains(" + text_literal + "))";
+                return "(" + string.Concat(null_checks) + column.Name + ".ToString().ToLower().Contains(" + text_literal + "))";
             }));
         }
 

@@ -224,7 +224,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                     if (result == ActionResult.Succeeded)
                     {
                         var account = accounts.ElementAt(index.First());
-                        field_value = account.AccountID.Value.ToString("D");
+                        field_value = field_name == PAYMENT_FIELD_PREFIX + PaymentFieldNames.AccountCode ? account.Code : account.AccountID.Value.ToString("D");
                     }
                     return result;
                 case LINE_FIELD_PREFIX + LineFieldNames.ItemCode:
