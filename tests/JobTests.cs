@@ -69,6 +69,7 @@ namespace PriraTor.Connectors.Xero.Tests
         [InlineData("Select Inventory Item", "Code = \"DESK\"", "{Description}", "false", "Oak office desk, 1600 mm")]
         [InlineData("Select Invoice", "InvoiceNumber = \"INV-0001\"", "{Contact.Name} {LineItems[0].Description}", "true", "Bayside Club Annual membership")]
         [InlineData("Select Purchase Order", "Reference = \"Paper\"", "{PurchaseOrderNumber}", "true", "PO-0002")]
+        [InlineData("Select Purchase Order", "Reference = \"Paper\"", "{PurchaseOrderNumber}", "false", "PO-0002")]
         [InlineData("Select Tax Rate", "TaxType = \"INPUT\"", "{Name}", "false", "GST on Expenses")]
         [InlineData("Select Tracking Category", "Name = \"Region\"", "{Name}: {Options[1].Name}", "false", "Region: South")]
         [InlineData("Select Tracking Category Options", "Name = \"Department\"", "{Name}", "true", "Sales")]

@@ -6,13 +6,14 @@ using System.Linq.Dynamic;
 using PriraTor.Connectors.Sdk.Client;
 using PriraTor.Connectors.Xero.Library;
 using PriraTor.Connectors.Xero.Library.Model;
+using PriraTor.Connectors.Xero.Forms;
 using PriraTor.Connectors.Xero.Shared;
 using Xero.NetStandard.OAuth2.Model.Accounting;
 using Xunit;
 
 namespace PriraTor.Connectors.Xero.Tests
 {
-    /// <summary>Rules the connector's jobs rest on: where clauses, property paths, tenant names and Xero's type names.</summary>
+    /// <summary>Rules the connector's jobs rest on: where clauses, property paths, tenant names, Xero's type names and the search form's columns.</summary>
     public class RuleTests
     {
         private const string GUID = "dde53f64-b9a5-4b5f-b3c1-8c1b55270a2c";
@@ -195,6 +196,20 @@ namespace PriraTor.Connectors.Xero.Tests
         public void UnknownXeroNameThrows(Type names, string value, string message)
         {
             Assert.Equal(message, Assert.Throws<Exception>(() => TO_ENUM[names](value)).Message);
+        }
+
+        [Fact]
+        public void SearchColumnCloneKeepsItsOwnColumns()
+        {
+            var search_columns = new SearchFormColumnCollection();
+            search_columns.Add("Name", "Name", SearchFormColumnTypes.String);
+            search_columns.Add("EmailAddress", "Email", SearchFormColumnTypes.String);
+            var display_columns = search_columns.Clone();
+            display_columns.Add("TaxNumber", "TaxNumber", SearchFormColumnTypes.String);
+            search_columns.Add("Code", "Code", SearchFormColumnTypes.String);
+
+            Assert.Equal(new[] { "Name", "EmailAddress", "TaxNumber" }, display_columns.Select(column => column.Name));
+            Assert.Equal(new[] { "Name", "EmailAddress", "Code" }, search_columns.Select(column => column.Name));
         }
     }
 }

@@ -115,6 +115,23 @@ namespace PriraTor.Connectors.Xero.Tests
         }
 
         [Fact]
+        public async Task TransactionWithAttachment_ReportsTheCreatedTransactionWhenTheAttachmentFails()
+        {
+            var transaction = new BankTransaction
+            {
+                Type = BankTransaction.TypeEnum.SPEND, Contact = new Contact { ContactID = Guid.Parse("0583542f-4cd5-413d-8c6e-3438c63be5a9") },
+                BankAccount = new Account { Code = "090" },
+                LineItems = new List<LineItem> { new LineItem { Description = "Paper", Quantity = 1, UnitAmount = 10m, AccountCode = "400" } }
+            };
+
+            var result = await Client(_server.Address).UploadTransactionWithAttachmentAsync(transaction, Path.Combine(Path.GetTempPath(), "no-such-document.pdf"), null);
+
+            Assert.True(result.Succeeded);
+            Assert.NotNull(result.ErrorMessage);
+            Assert.Contains(_server.Tenant.BankTransactions, created => created.BankTransactionID == result.Value.BankTransactionID);
+        }
+
+        [Fact]
         public void RefusedUpload_EndsInErrorWithServerMessage()
         {
             var host = new ConnectorHost(_server);

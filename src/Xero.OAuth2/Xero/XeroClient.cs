@@ -281,9 +281,10 @@ namespace PriraTor.Connectors.Xero.Library
             string attachment_file_path,
             int? unit_decimal_places)
         {
+            ApiResult<BankTransaction> transaction_result = null;
             try
             {
-                var transaction_result = await UploadTransactionAsync(bank_transaction, unit_decimal_places).ConfigureAwait(false);
+                transaction_result = await UploadTransactionAsync(bank_transaction, unit_decimal_places).ConfigureAwait(false);
                 if (transaction_result.Succeeded)
                 {
                     _logger.LogDebugMessage(LogLevel.INFO, "Uploading attachment: {0}", attachment_file_path);
@@ -303,7 +304,8 @@ namespace PriraTor.Connectors.Xero.Library
             catch (Exception error)
             {
                 _logger.LogException(LogLevel.ERROR, error, false);
-                return new ApiResult<BankTransaction>() { Succeeded = false, ErrorMessage = error.Message };
+                // the transaction exists once created, though its attachment failed
+                return new ApiResult<BankTransaction>() { Succeeded = transaction_result?.Succeeded ?? false, Value = transaction_result?.Value, ErrorMessage = error.Message };
             }
         }
 
@@ -361,11 +363,18 @@ namespace PriraTor.Connectors.Xero.Library
         {
             return QueryItemsWithCaching<PurchaseOrder>(nameof(PurchaseOrders), async (local_where_clause, local_max_results) =>
             {
-                return await InvokeWithPagingAsync<PurchaseOrders, PurchaseOrder>((api, options) =>
+                // Xero's purchase orders call takes no where clause, so the orders are filtered here
+                var result = await InvokeWithPagingAsync<PurchaseOrders, PurchaseOrder>((api, options) =>
                 {
                     return api.GetPurchaseOrdersAsyncWithHttpInfo(options.AccessToken, options.TenantId, page: options.Page);
 
-                }, page_result => page_result._PurchaseOrders, local_max_results).ConfigureAwait(false);
+                }, page_result => page_result._PurchaseOrders, String.IsNullOrEmpty(local_where_clause) ? local_max_results : 0).ConfigureAwait(false);
+
+                if (!String.IsNullOrEmpty(local_where_clause))
+                {
+                    result = result.AsQueryable().Where(XeroUtility.FindMembers, local_where_clause).ToList();
+                }
+                return (local_max_results > 0 ? result.Take(local_max_results).ToList() : result);
 
             }, linq_where_clause, max_results, use_cache);
         }

@@ -22,7 +22,9 @@ namespace PriraTor.Connectors.Xero.Forms
 
         public SearchFormColumnCollection Clone()
         {
-            return (SearchFormColumnCollection) MemberwiseClone();
+            var clone = new SearchFormColumnCollection();
+            clone.AddRange(this);
+            return clone;
         }
     }
     
