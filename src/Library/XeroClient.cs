@@ -289,13 +289,13 @@ namespace PriraTor.Connectors.Xero.Library
                 {
                     _logger.LogDebugMessage(LogLevel.INFO, "Uploading attachment: {0}", attachment_file_path);
 
-                    var transation_id = (transaction_result.Value?.BankTransactionID ?? bank_transaction.BankTransactionID).GetValueOrDefault();
+                    var transaction_id = (transaction_result.Value?.BankTransactionID ?? bank_transaction.BankTransactionID).GetValueOrDefault();
                     var file_name = IO.Path.GetFileName(attachment_file_path);
                     var file_content = IO.File.ReadAllBytes(attachment_file_path);
 
                     await InvokeAsync<Attachments>((api, options) =>
                     {
-                        return api.CreateBankTransactionAttachmentByFileNameAsyncWithHttpInfo(options.AccessToken, options.TenantId, transation_id, file_name, file_content);
+                        return api.CreateBankTransactionAttachmentByFileNameAsyncWithHttpInfo(options.AccessToken, options.TenantId, transaction_id, file_name, file_content);
 
                     }).ConfigureAwait(false);
                 }
@@ -338,11 +338,9 @@ namespace PriraTor.Connectors.Xero.Library
             {
                 _logger.LogDebugMessage(LogLevel.INFO, "Uploading payment entry");
 
-                var request = payment;
-
                 Payments response = await InvokeAsync<Payments>((api, options) =>
                 {
-                    return api.CreatePaymentAsyncWithHttpInfo(options.AccessToken, options.TenantId, request);
+                    return api.CreatePaymentAsyncWithHttpInfo(options.AccessToken, options.TenantId, payment);
 
                 }).ConfigureAwait(false);
 
@@ -410,14 +408,14 @@ namespace PriraTor.Connectors.Xero.Library
                 }
 
                 _logger.LogDebugMessage(LogLevel.INFO, "Getting cache items: {0}", cache_name);
-                var contacts = tenant_cache.GetItems<T>(cache_name);
+                var items = tenant_cache.GetItems<T>(cache_name);
 
                 if (!String.IsNullOrEmpty(linq_where_clause))
                 {
                     _logger.LogDebugMessage(LogLevel.INFO, "Where clause = {0}", linq_where_clause);
-                    contacts = contacts.AsQueryable().Where(XeroUtility.FindMembers, linq_where_clause).ToList();
+                    items = items.AsQueryable().Where(XeroUtility.FindMembers, linq_where_clause).ToList();
                 }
-                return contacts;
+                return items;
             }
 
             return await query_method.Invoke(linq_where_clause, max_results).ConfigureAwait(false);

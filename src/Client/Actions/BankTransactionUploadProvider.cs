@@ -122,7 +122,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
             lineItemTemplate.AddField(LineFields.Total, "",        false, CURRENCY_FIELD_TYPES, CURRENCY_FIELD_TYPE);
             lineItemTemplate.AddFieldSet(LineFields.TrackingCategories, FIELD_TYPES, visible: true);
 
-            var lineItem1 = lineItems.AddFieldSet("Line Item 1", lineItemTemplate);
+            lineItems.AddFieldSet("Line Item 1", lineItemTemplate);
 
             return ActionResult.Success;
         }
@@ -213,8 +213,8 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 						}
 					case LineFields.ItemCode:
                         {
-							var dps = UnitDecimalPlaces.GetValue(upload_settings);
-							var items = client.GetItemsAsync(unit_decimal_places: dps).GetAwaiter().GetResult();
+							var no_of_decimal_places = UnitDecimalPlaces.GetValue(upload_settings);
+							var items = client.GetItemsAsync(unit_decimal_places: no_of_decimal_places).GetAwaiter().GetResult();
 							var sorted_items = items.OrderBy(i => i.Description);
 							var sorted_item_names = sorted_items.Select(i => i.Description);
 							IEnumerable<int> indexes;
@@ -269,20 +269,20 @@ namespace PriraTor.Connectors.Xero.Client.Actions
             }
 
             var attach_document = StringConverter.ConvertToBoolean(upload_field_set.Fields[HeaderFields.AttachDocument].Value);
-			var dps = UnitDecimalPlaces.GetValue(upload_settings);
+			var no_of_decimal_places = UnitDecimalPlaces.GetValue(upload_settings);
             var item = ParseBankTransactionFields(context, upload_field_set);
-            var res1 = await client.UploadTransactionAsync(item, unit_decimal_places: dps).ConfigureAwait(false);
-            if (!res1.Succeeded)
+            var transaction_result = await client.UploadTransactionAsync(item, unit_decimal_places: no_of_decimal_places).ConfigureAwait(false);
+            if (!transaction_result.Succeeded)
             {
-                context.LogUserErrorMessage(res1.ErrorMessage);
+                context.LogUserErrorMessage(transaction_result.ErrorMessage);
                 return ActionResult.Error;
             }
             if (attach_document)
             {
-				var res2 = await client.UploadBankTransactionAttachmentAsync(res1.Value.BankTransactionID.Value, document_path).ConfigureAwait(false);
-				if (!res2.Succeeded)
+				var attachment_result = await client.UploadBankTransactionAttachmentAsync(transaction_result.Value.BankTransactionID.Value, document_path).ConfigureAwait(false);
+				if (!attachment_result.Succeeded)
 				{
-					context.LogUserErrorMessage(res2.ErrorMessage);
+					context.LogUserErrorMessage(attachment_result.ErrorMessage);
 					return ActionResult.Error;
 				}
             }
@@ -350,7 +350,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 			}
 
             context.LogDebugMessage(LogLevel.Trace, "Parsing line items");
-            foreach (var fs in field_set.BuiltinFieldSets[HeaderFields.LineItems].FieldSets.OrderBy(i => i.Name, new PriraTor.Connectors.Sdk.Common.NaturalComparer()))
+            foreach (var fs in field_set.BuiltinFieldSets[HeaderFields.LineItems].FieldSets.OrderBy(i => i.Name, new NaturalComparer()))
             {
                 if (fs.IsIgnored)
                 {

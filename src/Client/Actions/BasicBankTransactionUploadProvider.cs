@@ -169,15 +169,15 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                 case BANK_ACCOUNT_FIELD_NAME:
                     {
                         var accounts = client.GetAccountsAsync("", 100, false).GetAwaiter().GetResult().OrderBy(i => i.Code);
-                        var block_names = accounts.Select(i => i.Code + " - " + i.Name);
+                        var account_names = accounts.Select(i => i.Code + " - " + i.Name);
 
-                        ActionResult result = context.FormTools.ShowChooseFromListForm("Select Account", "", block_names, null, false, out IEnumerable<int> chosen_indexes, null, context.OwnerWindow);
+                        ActionResult result = context.FormTools.ShowChooseFromListForm("Select Account", "", account_names, null, false, out IEnumerable<int> chosen_indexes, null, context.OwnerWindow);
 
                         if (result == ActionResult.Success)
                         {
-                            var block = accounts.ElementAt(chosen_indexes.First());
+                            var account = accounts.ElementAt(chosen_indexes.First());
 
-                            field_value = block.Code ?? block.AccountID.Value.ToString("D");
+                            field_value = account.Code ?? account.AccountID.Value.ToString("D");
                         }
 
                         return result;
@@ -186,15 +186,15 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                 case LINE_ACCOUNT_CODE_FIELD_NAME:
                     {
                         var accounts = client.GetAccountsAsync("", 100, false).GetAwaiter().GetResult().OrderBy(i => i.Code);
-                        var block_names = accounts.Select(i => i.Code + " - " + i.Name);
+                        var account_names = accounts.Select(i => i.Code + " - " + i.Name);
 
-                        ActionResult result = context.FormTools.ShowChooseFromListForm("Select Account", "", block_names, null, false, out IEnumerable<int> chosen_indexes, null, context.OwnerWindow);
+                        ActionResult result = context.FormTools.ShowChooseFromListForm("Select Account", "", account_names, null, false, out IEnumerable<int> chosen_indexes, null, context.OwnerWindow);
 
                         if (result == ActionResult.Success)
                         {
-                            var block = accounts.ElementAt(chosen_indexes.First());
+                            var account = accounts.ElementAt(chosen_indexes.First());
 
-                            field_value = block.Code;
+                            field_value = account.Code;
                         }
 
                         return result;
@@ -204,15 +204,15 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                     {
                         int decimal_places = UnitDecimalPlaces.GetValue(upload_settings);
                         var items = client.GetItemsAsync("", 100, false, decimal_places).GetAwaiter().GetResult().OrderBy(i => i.Description);
-                        var block_names = items.Select(i => i.Description);
+                        var item_names = items.Select(i => i.Description);
 
-                        ActionResult result = context.FormTools.ShowChooseFromListForm("Select Item", "", block_names, null, false, out IEnumerable<int> chosen_indexes, null, context.OwnerWindow);
+                        ActionResult result = context.FormTools.ShowChooseFromListForm("Select Item", "", item_names, null, false, out IEnumerable<int> chosen_indexes, null, context.OwnerWindow);
 
                         if (result == ActionResult.Success)
                         {
-                            var block = items.ElementAt(chosen_indexes.First());
+                            var item = items.ElementAt(chosen_indexes.First());
 
-                            field_value = block.Code;
+                            field_value = item.Code;
                         }
 
                         return result;
@@ -221,15 +221,15 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                 case LINE_TAX_RATE_FIELD_NAME:
                     {
                         var tax_rates = client.GetTaxRatesAsync("", 100, false).GetAwaiter().GetResult().OrderBy(i => i.Name);
-                        var block_names = tax_rates.Select(i => i.Name);
+                        var tax_rate_names = tax_rates.Select(i => i.Name);
 
-                        ActionResult result = context.FormTools.ShowChooseFromListForm("Select Tax Rate", "", block_names, null, false, out IEnumerable<int> chosen_indexes, null, context.OwnerWindow);
+                        ActionResult result = context.FormTools.ShowChooseFromListForm("Select Tax Rate", "", tax_rate_names, null, false, out IEnumerable<int> chosen_indexes, null, context.OwnerWindow);
 
                         if (result == ActionResult.Success)
                         {
-                            var block = tax_rates.ElementAt(chosen_indexes.First());
+                            var tax_rate = tax_rates.ElementAt(chosen_indexes.First());
 
-                            field_value = block.TaxType;
+                            field_value = tax_rate.TaxType;
                         }
 
                         return result;
@@ -302,7 +302,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                         break;
 
                     case BANK_ACCOUNT_FIELD_NAME:
-                        transaction.BankAccount = AccountLinkFromFieldField(field.Value);
+                        transaction.BankAccount = AccountLinkFromFieldValue(field.Value);
                         break;
 
                     case IS_RECONCILED_FIELD_NAME:
@@ -389,7 +389,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
         /// <summary>
         /// Converts a field value into an account object
         /// </summary>
-        private Account AccountLinkFromFieldField(string field_value)
+        private Account AccountLinkFromFieldValue(string field_value)
         {
             Account account = new Account();
 

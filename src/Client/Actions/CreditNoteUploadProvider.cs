@@ -1,4 +1,5 @@
 using PriraTor.Connectors.Sdk.Client;
+using PriraTor.Connectors.Sdk.Client.Actions;
 using PriraTor.Connectors.Sdk.Client.Actions.Upload;
 using PriraTor.Connectors.Sdk.Common;
 using PriraTor.Connectors.Sdk.Core;
@@ -6,13 +7,11 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Xero.NetStandard.OAuth2.Model.Accounting;
-using ActionHandler = PriraTor.Connectors.Sdk.Client.Actions.IUploadDocument;
-using ActionResult = PriraTor.Connectors.Sdk.Client.ActionResult;
 
 namespace PriraTor.Connectors.Xero.Client.Actions
 {
 	[ActionDescriptor("CreditNote", "Credit Note")]
-	internal class CreditNoteUploadProvider : ActionHandler
+	internal class CreditNoteUploadProvider : IUploadDocument
 	{
 		#region Static Fields
 
@@ -21,7 +20,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 			public const string AttachDocument = "Attach Document";
 			public const string Type = "Credit Note Type";
 			public const string ContactId = "Contact ID";
-			public const string Date = DATE_FIELD_TYPE;
+			public const string Date = "Date";
 			public const string StatusCode = "Status Code";
 			public const string IsTaxInclusive = "Is Tax Inclusive";
 			public const string CurrencyCode = "Currency Code";
@@ -53,7 +52,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 
 		#endregion Static Fields
 
-		#region -FIELD_TYPES
+		#region Field Types
 
 		private const string BOOLEAN_FIELD_TYPE = "Boolean";
 		private const string CURRENCY_FIELD_TYPE = "Currency";
@@ -70,13 +69,13 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 		private string[] STRING_FIELD_TYPES = new[] { STRING_FIELD_TYPE };
 		private string[] FIELD_TYPES = new[] { STRING_FIELD_TYPE, BOOLEAN_FIELD_TYPE, CURRENCY_FIELD_TYPE, DATE_FIELD_TYPE, DECIMAL_FIELD_TYPE, GUID_FIELD_TYPE };
 
-		#endregion -FIELD_TYPES
+		#endregion Field Types
 
-		#region Primitives
+		#region Data Members
 
 		private Connector _connector;
 
-		#endregion Primitives
+		#endregion Data Members
 
 		internal CreditNoteUploadProvider(Connector connector)
 		{
@@ -268,7 +267,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 			return ActionResult.NotImplemented;
 		}
 
-		public ActionResult UploadDocument(IContext context, ISettings connection_settings, ISettings upload_settings, IFieldSet upload_field_set, string document_path, string index_file_path, Sdk.Core.IDocumentReferenceCollection document_references, IDocumentInfo document_info)
+		public ActionResult UploadDocument(IContext context, ISettings connection_settings, ISettings upload_settings, IFieldSet upload_field_set, string document_path, string index_file_path, IDocumentReferenceCollection document_references, IDocumentInfo document_info)
 		{
 			try
 			{

@@ -87,7 +87,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
             payment_template.AddField(PaymentFields.AccountId, "", false, GUID_FIELD_TYPES, GUID_FIELD_TYPE, 0, 0, ValueRequiredTypes.Ignored, true);
             payment_template.AddField(PaymentFields.Amount, "", false, CURRENCY_FIELD_TYPES, CURRENCY_FIELD_TYPE, 0, 0, ValueRequiredTypes.Ignored);
             payment_template.AddField(PaymentFields.CurrencyRate, "", false, DECIMAL_FIELD_TYPES, DECIMAL_FIELD_TYPE, 0, 0, ValueRequiredTypes.Ignored, true);
-            payment_template.AddField(DATE_FIELD_TYPE, "", false, DATE_FIELD_TYPES, DATE_FIELD_TYPE, 0, 0, ValueRequiredTypes.Ignored);
+            payment_template.AddField(PaymentFields.Date, "", false, DATE_FIELD_TYPES, DATE_FIELD_TYPE, 0, 0, ValueRequiredTypes.Ignored);
             payment_template.AddField(PaymentFields.IsReconciled, "", false, BOOLEAN_FIELD_TYPES, BOOLEAN_FIELD_TYPE, 0, 0, ValueRequiredTypes.Ignored, true);
             payment_template.AddField(PaymentFields.Reference, "", false, STRING_FIELD_TYPES, STRING_FIELD_TYPE, 0, 0, ValueRequiredTypes.Ignored);
             payment_template.AddField(PaymentFields.Status, "", false, STRING_FIELD_TYPES, STRING_FIELD_TYPE, 0, 0, ValueRequiredTypes.Ignored);
