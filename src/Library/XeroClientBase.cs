@@ -123,7 +123,6 @@ namespace PriraTor.Connectors.Xero.Library
                     {
                         await Task.Delay(200);
                     }
-                    timer = null;
                     continue;
                 }
                 throw new Exception(result.ErrorText);

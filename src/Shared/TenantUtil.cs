@@ -63,7 +63,7 @@ namespace PriraTor.Connectors.Xero.Shared
                     }
                     else
                     {
-                        throw new HttpRequestException(await result.Content.ReadAsStringAsync().ConfigureAwait(false));
+                        throw new HttpRequestException(content);
                     }
                 }
             }

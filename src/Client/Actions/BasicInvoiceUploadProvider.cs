@@ -7,7 +7,6 @@ using PriraTor.Connectors.Sdk.Data;
 using PriraTor.Connectors.Xero.Library;
 using PriraTor.Connectors.Xero.Library.Model;
 using Xero.NetStandard.OAuth2.Model.Accounting;
-using Guid = System.Guid;
 
 using System;
 using System.Collections.Generic;
@@ -546,8 +545,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 
                 foreach (var line_field in fields)
                 {
-                    string value;
-                    value = file_line_values.GetColumnValue(line_field.Value);
+                    string value = file_line_values.GetColumnValue(line_field.Value);
 
                     if (string.IsNullOrEmpty(value))
                         continue;

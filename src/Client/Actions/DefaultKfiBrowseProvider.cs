@@ -81,9 +81,9 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 
 		public bool SettingDefinitions(IContext context, ISettings setting_definitions)
 		{
-			var query_types = ((PrimaryQueryResultTypes[])Enum.GetValues(typeof(PrimaryQueryResultTypes))).Cast<PrimaryQueryResultTypes>().Select(i => i.GetDescription());
-			var fallback_actions = ((PrimaryQueryFallbackActions[])Enum.GetValues(typeof(PrimaryQueryFallbackActions))).Cast<PrimaryQueryFallbackActions>().Select(i => i.GetDescription());
-			var existing_value_actions = ((ExistingValueActions[])Enum.GetValues(typeof(ExistingValueActions))).Cast<ExistingValueActions>().Select(i => i.GetDescription());
+			var query_types = Enum.GetValues(typeof(PrimaryQueryResultTypes)).Cast<PrimaryQueryResultTypes>().Select(i => i.GetDescription());
+			var fallback_actions = Enum.GetValues(typeof(PrimaryQueryFallbackActions)).Cast<PrimaryQueryFallbackActions>().Select(i => i.GetDescription());
+			var existing_value_actions = Enum.GetValues(typeof(ExistingValueActions)).Cast<ExistingValueActions>().Select(i => i.GetDescription());
 
 			setting_definitions.AddListSetting(BROWSE_MODE, "Browse Mode", "Select the browse mode to use when F3 is pressed on this field",
 				ConnectorEditModes.Normal,
@@ -258,8 +258,6 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 					return ActionResult.Failure;
 				}
 
-				var browse_mode = kfi_field_settings[BROWSE_MODE].Value;
-				var use_cache = kfi_field_settings[USE_CACHING].Checked;
 				var lookup_parameters = ParseLookupParameters(context, kfi_field_settings, client);
 
 				return PerformFieldBrowseOrLookup(context, client, lookup_parameters, display_values, hidden_values);
@@ -285,8 +283,6 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 					return ActionResult.Failure;
 				}
 
-				var browse_mode = kfi_field_settings[BROWSE_MODE].Value;
-				var use_cache = kfi_field_settings[USE_CACHING].Checked;
 				var lookup_parameters = ParseLookupParameters(context, kfi_field_settings, client);
 
 				return PerformFieldBrowseOrLookup(context, client, lookup_parameters, display_values, hidden_values);
@@ -519,7 +515,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 		{
 			using (var frm = new Contact_Form())
 			{
-				if (frm.ShowDialog(e.Context, form_position, e.Owner, e.Client, out global::Xero.NetStandard.OAuth2.Model.Accounting.Contact new_contact) == DialogResult.OK)
+				if (frm.ShowDialog(e.Context, form_position, e.Owner, e.Client, out Contact new_contact) == DialogResult.OK)
 				{
 					e.NewItem = new_contact;
 					return true;

@@ -43,7 +43,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
 
         public bool SettingDefinitions(IContext context, ISettings setting_definitions)
         {
-            var validation_modes = ((ValidationModes[])Enum.GetValues(typeof(ValidationModes)))
+            var validation_modes = Enum.GetValues(typeof(ValidationModes))
                 .Cast<ValidationModes>()
                 .Select(i => i.GetDescription())
                 .ToArray();

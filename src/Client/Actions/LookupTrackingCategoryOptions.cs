@@ -147,7 +147,7 @@ namespace PriraTor.Connectors.Xero.Client.Actions
                 {
                     context.LogDebugMessage(LogLevel.Debug, "Filtering Tracking Category Options: Where='{0}'"
                         , filter);
-                    options = options.AsQueryable().Where<TrackingOption>(new FindMembersDelegate(XeroUtility.FindMembers), filter).ToList();
+                    options = options.AsQueryable().Where(XeroUtility.FindMembers, filter).ToList();
                 }
 
                 context.LogDebugMessage(LogLevel.Debug, $"{options.Count} results found");
