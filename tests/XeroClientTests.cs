@@ -106,6 +106,7 @@ namespace PriraTor.Connectors.Xero.Tests
 
                 Assert.Equal(cached, (await client.GetContactsAsync(use_cache: true)).Select(c => c.Name));
                 Assert.Equal(cached_bay, (await client.GetContactsAsync(where, use_cache: true)).Select(c => c.Name));
+                Assert.Equal(cached.Take(2), (await client.GetContactsAsync("", 2, true)).Select(c => c.Name));
                 Assert.Equal(cached_bay.Concat(new[] { added.Name }), (await client.GetContactsAsync(where)).Select(c => c.Name));
             }
             finally

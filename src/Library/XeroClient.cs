@@ -415,7 +415,7 @@ namespace PriraTor.Connectors.Xero.Library
                     _logger.LogDebugMessage(LogLevel.INFO, "Where clause = {0}", linq_where_clause);
                     items = items.AsQueryable().Where(XeroUtility.FindMembers, linq_where_clause).ToList();
                 }
-                return items;
+                return (max_results > 0 ? items.Take(max_results).ToList() : items);
             }
 
             return await query_method.Invoke(linq_where_clause, max_results).ConfigureAwait(false);
