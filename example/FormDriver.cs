@@ -38,6 +38,11 @@ namespace PriraTor.Connectors.Xero.Example
                 return;
             }
 
+            if (!_steps.Any())
+            {
+                return;
+            }
+
             var step = _steps.Peek();
             var pos = step.IndexOf('=');
             var name = pos < 0 ? step : step.Substring(0, pos);
@@ -51,7 +56,6 @@ namespace PriraTor.Connectors.Xero.Example
             }
 
             _steps.Dequeue();
-            _timer.Enabled = _steps.Any();
             if (row != null)
             {
                 row.DataGridView.CurrentCell = row.Cells[0];
