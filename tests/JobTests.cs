@@ -130,6 +130,23 @@ namespace PriraTor.Connectors.Xero.Tests
             Assert.Equal(new[] { created.ContactID.ToString() }, hidden);
         }
 
+        [Fact]
+        public void KfiBrowseDialog_CancelWhileTheContactIsBeingCreatedStillReturnsIt()
+        {
+            const string CONTACT_ID = "5d2c4c1e-9c3b-4a47-8d53-0f7e1c8a6b21";
+            using (var api = new XeroClientTests.ScriptedServer((200, "{\"Contacts\":[]}", null), (429, "{}", "1"), (200, "{\"Contacts\":[{\"ContactID\":\"" + CONTACT_ID + "\",\"Name\":\"Slow Lane Ltd\"}]}", null)))
+            using (new FormDriver(new[] { "add_button", "name_text_box=Slow Lane Ltd", "ok_button", "cancel_button", "ok_button" }))
+            {
+                _host.Connection["ApiAddress"].Value = api.Address;
+                var settings = KfiSettings("BrowseMode=Select Contact", "DisplayValueFormat={Name}", "HiddenValueFormat={ContactID}");
+                var hidden = new List<string>();
+
+                Assert.Equal(ActionResult.Success, _host.Actions.Create<IKfiBrowse>("").ShowBrowseDialog(_host.Context, _host.Connection, settings, new List<string>(), hidden));
+                Assert.Equal(new[] { CONTACT_ID }, hidden);
+                Assert.Equal(3, api.Requests.Count);
+            }
+        }
+
         [Theory]
         [InlineData("", "Select Contact", "DisplayValueFormat", "{Name}|{EmailAddress}", "{Code}{Name}{EmailAddress}")]
         [InlineData("", "Select Tax Rate", "HiddenValueFormat", "{ContactID}", null)]

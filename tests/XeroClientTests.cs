@@ -164,7 +164,7 @@ namespace PriraTor.Connectors.Xero.Tests
         }
 
         /// <summary>Answers the queued (status, body, Retry-After) responses in order and records each request.</summary>
-        private sealed class ScriptedServer : IDisposable
+        internal sealed class ScriptedServer : IDisposable
         {
             private readonly HttpListener _listener = new HttpListener();
 
@@ -198,6 +198,7 @@ namespace PriraTor.Connectors.Xero.Tests
                     {
                         var context = _listener.GetContext();
                         Requests.Add((context.Request.Headers["Authorization"], context.Request.Url.AbsolutePath, _clock.Elapsed));
+                        context.Request.InputStream.CopyTo(Stream.Null); // an unread body would spoil the next request on the connection
                         var (status, body, retry_after) = answers.Dequeue();
                         var content = Encoding.UTF8.GetBytes(body);
                         context.Response.StatusCode = status;

@@ -38,6 +38,7 @@ namespace PriraTor.Connectors.Xero.Forms
             AcceptButton = ok_button;
             CancelButton = cancel_button;
             ok_button.Click += (sender, e) => CreateContact();
+            FormClosing += (sender, e) => e.Cancel |= !ok_button.Enabled; // the contact being created is returned once Xero answers
         }
 
         public DialogResult ShowDialog(IContext context, ISetting form_position, IWin32Window owner, XeroClient client, out Contact new_contact)
